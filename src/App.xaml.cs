@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace LanteZa;
+
+public partial class App : Application
+{
+}
