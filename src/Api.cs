@@ -10,7 +10,7 @@ namespace LanteZa;
 // Talks to the backend over the operator's session cookie.
 public static class Api
 {
-    public const string Base = "https://backend.example/api/operate";
+    public static readonly string Base = Environment.GetEnvironmentVariable("API_BASE") ?? "https://backend.example/api/operate";
 
     private static readonly HttpClient _http;
     /// <summary>
