@@ -9,7 +9,7 @@ public partial class LoginWindow : Window
     {
         InitializeComponent();
         Loaded += async (_, _) => await Updater.CheckAsync();
-        Pw.KeyDown += (s, e) => { if (e.Key == System.Windows.Input.Key.Enter) SignIn_Click(s, e); };
+        Pw.KeyDown += (s, e) => { if (e.Key == System.Windows.Input.Key.Enter && SignIn.IsEnabled) SignIn_Click(s, e); };
     }
 
     private async void SignIn_Click(object sender, RoutedEventArgs e)

@@ -43,7 +43,7 @@ namespace LanteZa
                 AddChip("State of Health", $"{site.soh:0.0} %");
                 AddChip("Perf. ratio", $"{l?.pr ?? 0:0.00}");
 
-                SocTitle.Text = bess ? "State of charge (24h)" : "State of charge";
+                SocTitle.Text = bess ? (hours == 24 ? "State of charge (24h)" : "State of charge (7 days)") : "State of charge";
             }
             var ser = await Api.GetSeries(_id, hours);
             DrawCharts(ser?.series ?? new List<SeriesPoint>(), bess);

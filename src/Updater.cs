@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
@@ -13,10 +14,11 @@ namespace LanteZa
         public const string CurrentVersion = "1.1.0";
         private const string Manifest = "https://updates.example/downloads/windows-wpf.json";
 
-        private record Info(string version, string url, string notes);
+        private record Info(string version, string url, string notes, string sha256);
 
         public static async Task CheckAsync()
         {
+            bool installing = false;
             try
             {
                 using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
@@ -28,11 +30,15 @@ namespace LanteZa
                 if (Compare(info.version, CurrentVersion) <= 0) return;
                 if (MessageBox.Show($"LanteZa {info.version} is available (you have {CurrentVersion}).\n\n{info.notes}\n\nDownload and install now?",
                         "Update available", MessageBoxButton.YesNo, MessageBoxImage.Information) != MessageBoxResult.Yes) return;
+                installing = true;
 
                 string self = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
                 string safeVersion = new string(info.version.Where(c => char.IsLetterOrDigit(c) || c == '.' || c == '-').ToArray());
                 string tmp = Path.Combine(Path.GetTempPath(), "LanteZa-" + safeVersion + ".exe");
                 byte[] bytes = await http.GetByteArrayAsync(info.url);
+                // Only a download matching the SHA-256 in the manifest (fetched over HTTPS) is run.
+                if (!string.Equals(Convert.ToHexString(SHA256.HashData(bytes)), info.sha256, StringComparison.OrdinalIgnoreCase))
+                    throw new InvalidDataException("The download does not match the checksum in the update manifest.");
                 await File.WriteAllBytesAsync(tmp, bytes);
 
                 string cmd = Path.Combine(Path.GetTempPath(), "zalralia-update.cmd");
@@ -45,7 +51,12 @@ namespace LanteZa
                 { CreateNoWindow = true, UseShellExecute = false });
                 Application.Current.Shutdown();
             }
-            catch { /* silent fail */ }
+            catch (Exception ex)
+            {
+                // The check stays silent; an install the user agreed to says why it failed.
+                if (installing)
+                    MessageBox.Show($"The update could not be installed.\n\n{ex.Message}", "Update failed", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
         }
 
         /// <summary>Returns &gt;0 if a &gt; b (dotted version compare).</summary>
