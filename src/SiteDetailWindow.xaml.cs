@@ -74,25 +74,25 @@ namespace LanteZa
             double w1 = GenCanvas.Width, h1 = GenCanvas.Height, p = 10;
             double t0 = s[0].ts, t1 = s[s.Count - 1].ts; if (t1 <= t0) t1 = t0 + 1;
             double mx = s.Max(x => Math.Max(x.ac_kw, x.load_kw)); if (mx <= 0) mx = 1;
-            double jg(double t, double w) => p + (t - t0) / (t1 - t0) * (w - 2 * p);
-            double jh(double v, double vmax, double h) => h - p - (v / vmax) * (h - 2 * p);
+            double ToX(double t, double w) => p + (t - t0) / (t1 - t0) * (w - 2 * p);
+            double ToY(double v, double vmax, double h) => h - p - (v / vmax) * (h - 2 * p);
 
             for (int i = 1; i <= 3; i++)
             {
                 double y = p + (i / 4.0) * (h1 - 2 * p);
                 GenCanvas.Children.Add(new Line { X1 = p, Y1 = y, X2 = w1 - p, Y2 = y, Stroke = B("Line"), StrokeThickness = 1, Opacity = .4 });
             }
-            var area = new PointCollection { new Point(jg(s[0].ts, w1), h1 - p) };
-            foreach (var q in s) area.Add(new Point(jg(q.ts, w1), jh(q.ac_kw, mx, h1)));
-            area.Add(new Point(jg(s[s.Count - 1].ts, w1), h1 - p));
+            var area = new PointCollection { new Point(ToX(s[0].ts, w1), h1 - p) };
+            foreach (var q in s) area.Add(new Point(ToX(q.ts, w1), ToY(q.ac_kw, mx, h1)));
+            area.Add(new Point(ToX(s[s.Count - 1].ts, w1), h1 - p));
             GenCanvas.Children.Add(new Polygon { Points = area, Fill = new LinearGradientBrush(Color.FromArgb(0x4B, 0x00, 0xE5, 0x8F), Color.FromArgb(0x00, 0x00, 0xE5, 0x8F), 90) });
-            GenCanvas.Children.Add(Poly(s.Select(q => new Point(jg(q.ts, w1), jh(q.ac_kw, mx, h1))), B("Emerald"), 2));
-            GenCanvas.Children.Add(Poly(s.Select(q => new Point(jg(q.ts, w1), jh(q.load_kw, mx, h1))), B("Amber"), 1.6, new DoubleCollection { 4, 4 }));
+            GenCanvas.Children.Add(Poly(s.Select(q => new Point(ToX(q.ts, w1), ToY(q.ac_kw, mx, h1))), B("Emerald"), 2));
+            GenCanvas.Children.Add(Poly(s.Select(q => new Point(ToX(q.ts, w1), ToY(q.load_kw, mx, h1))), B("Amber"), 1.6, new DoubleCollection { 4, 4 }));
 
             double w2 = SocCanvas.Width, h2 = SocCanvas.Height;
             if (bess)
             {
-                SocCanvas.Children.Add(Poly(s.Select(q => new Point(jg(q.ts, w2), jh(q.soc, 100, h2))), B("Lime"), 2));
+                SocCanvas.Children.Add(Poly(s.Select(q => new Point(ToX(q.ts, w2), ToY(q.soc, 100, h2))), B("Lime"), 2));
             }
             else
             {
