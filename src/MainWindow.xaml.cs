@@ -41,7 +41,7 @@ public partial class MainWindow : Window
         if (s != null)
         {
             // power_kw is divided by 1000 to show MW, e.g. 2345 kW gives "2.35".
-            kpis.Add(new KpiVm("Live power", ((s.power_kw) / 1000.0).ToString("0.00"), "MW", B("Emerald")));
+            kpis.Add(new KpiVm("Live power", (s.power_kw / 1000.0).ToString("0.00"), "MW", B("Emerald")));
             kpis.Add(new KpiVm("Sites online", $"{s.sites_online} / {s.sites_total}", "", B("Text")));
             kpis.Add(new KpiVm("Active alerts", s.active_alerts.ToString(), "", s.active_alerts > 0 ? B("Amber") : B("Text")));
             kpis.Add(new KpiVm("Avg SoH", s.avg_soh.ToString("0.0"), "%", B("Text")));

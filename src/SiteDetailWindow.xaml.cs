@@ -31,7 +31,7 @@ namespace LanteZa
             if (d?.site is SiteFull site)
             {
                 var l = d.latest;
-                bess = (site.bess_kwh) > 0;
+                bess = site.bess_kwh > 0;
                 StatusDot.Fill = d.status == "online" ? B("Emerald") : B("Muted2");
                 Sub.Text = $"{site.location} · {site.kind} · {site.dc_kw/1000:0.0} MW DC" + (bess ? $" · {site.bess_kwh/1000.0:0.0} MWh BESS" : "");
                 Token.Text = site.token ?? "—";
